@@ -60,8 +60,14 @@ namespace Stealthy
                 proc.StartInfo.CreateNoWindow=true;
                 proc.Start();
                 // The priority is lowered only after Start, so the child begins at the default
-                // priority; this throws if the process has already exited.
-                proc.PriorityClass=ProcessPriorityClass.BelowNormal;
+                // priority; a program that has already exited has nothing left to lower.
+                try
+                {
+                    proc.PriorityClass=ProcessPriorityClass.BelowNormal;
+                }
+                catch (InvalidOperationException)
+                {
+                }
                 // Reading all of stdout before WaitForExit avoids the child blocking on a full
                 // output pipe while this process waits for it to exit.
                 string output = "";
@@ -125,9 +131,9 @@ namespace Stealthy
                 try
                 {
                     FileInfo fi=new FileInfo(args[0]);
-                    // The comparison is case-sensitive, so a file ending in ".XML" is launched as
-                    // a program instead of being read as a task list.
-                    if (fi.Extension==".xml")
+                    // The comparison ignores case, so a file ending in ".XML" is read as a task
+                    // list too.
+                    if (string.Equals(fi.Extension, ".xml", StringComparison.OrdinalIgnoreCase))
                     {
                         LaunchXml(args[0]);
                     }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Xml;
 using Xunit;
@@ -44,6 +45,23 @@ namespace Stealthy.Tests
 
             Assert.Equal("logged\n", File.ReadAllText(log));
             Assert.True(File.Exists(marker));
+        }
+
+        [Fact]
+        public void Main_ReadsUpperCaseXmlListAndLogsProgramThatExitsAtOnce()
+        {
+            string folder = NewFolder();
+            string log = Path.Combine(folder, "output.log");
+            string tasks = Path.Combine(folder, "TASKS.XML");
+            File.WriteAllText(tasks,
+                "<stealthy><task><application>/bin/echo</application><args>at once</args><OutputLog>" + log + "</OutputLog></task></stealthy>");
+
+            // A fresh Stealthy.exe is still slow at its first launch, so echo has surely exited
+            // before its priority is lowered.
+            Process stealthy = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(MainClass).Assembly.Location + "\" \"" + tasks + "\"") { UseShellExecute = false });
+            stealthy.WaitForExit(30000);
+
+            Assert.Equal("at once\n", File.ReadAllText(log));
         }
 
         [Fact]
