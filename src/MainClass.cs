@@ -58,7 +58,12 @@ namespace Stealthy
                 }
                 proc.StartInfo.WindowStyle=ProcessWindowStyle.Hidden;
                 proc.StartInfo.CreateNoWindow=true;
-                proc.Start();
+                // Start returns false when the shell hands a document to a program already
+                // running: there is no new process to lower or wait for.
+                if (!proc.Start())
+                {
+                    return;
+                }
                 // The priority is lowered only after Start, so the child begins at the default
                 // priority; a program that has already exited has nothing left to lower.
                 try
@@ -84,6 +89,7 @@ namespace Stealthy
                     writer.Write(output);
                     writer.Close();
                 }
+                proc.Close();
             }
             catch (Exception ex)
             {
