@@ -91,7 +91,7 @@ namespace Stealthy
                 }
                 proc.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -151,13 +151,13 @@ namespace Stealthy
                             // Arguments containing a space are re-wrapped in quotes; embedded
                             // quotes are not escaped. Example: a, "b c" becomes a "b c" with a
                             // trailing space.
-                            bool deuxpoints=args[a].Contains(" ");
-                            if (deuxpoints)
+                            bool hasSpace=args[a].Contains(" ");
+                            if (hasSpace)
                             {
                                 buildargs += "\"";
                             }
                             buildargs += args[a];
-                            if (deuxpoints)
+                            if (hasSpace)
                             {
                                 buildargs += "\"";
                             }
